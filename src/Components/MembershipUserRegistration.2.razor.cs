@@ -1,0 +1,6 @@
+using Elvavex.Membership.Models;
+
+namespace Elvavex.Membership.Components
+{
+    public partial class MembershipUserRegistration : MembershipUserRegistration<MemberRegistrationModel> {}
+}

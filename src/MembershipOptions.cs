@@ -1,0 +1,9 @@
+namespace Elvavex.Membership
+{
+    /// <summary>
+    /// Nastaveni membership
+    /// </summary>
+    public class MembershipOptions
+    {
+    }
+}
