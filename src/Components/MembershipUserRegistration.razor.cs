@@ -1,13 +1,9 @@
-using Elvavex.BlazorAdmin.EditableComponents;
-using Elvavex.Data.Repositories;
-using Elvavex.Help.Messages;
 using Elvavex.Helpers;
 using Elvavex.Membership.Config;
 using Elvavex.Membership.Models;
 using Elvavex.Membership.Services;
 using Elvavex.Sites;
 using Elvavex.Web.Components;
-using Elvavex.Web.Components.Inputs;
 using Elvavex.Web.Helpers;
 using Elvavex.Web.Models;
 using Elvavex.Web.Services;

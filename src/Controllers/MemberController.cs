@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Elvavex.Membership.Services;
-using Elvavex.Web.Controllers;
 using Elvavex.Web.Helpers;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Mvc;

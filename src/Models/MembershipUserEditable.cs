@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Elvavex.Membership.Config;
-using Elvavex.Helpers.DependencyInjection;
 
 namespace Elvavex.Membership.Models
 {

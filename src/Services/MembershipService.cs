@@ -1,12 +1,8 @@
-using Elvavex.Config.Web;
 using Elvavex.Contents;
-using Elvavex.Contents.Web;
 using Elvavex.Helpers;
 using Elvavex.Membership.Config;
-using Elvavex.Membership.Contents;
 using Elvavex.Membership.Models;
 using Elvavex.Web.Authentication;
-using Elvavex.Web.Config;
 using Elvavex.Web.Mails;
 using Elvavex.Web.Models;
 using Elvavex.Web.Services;
@@ -388,7 +384,7 @@ namespace Elvavex.Membership.Services
         /// Returns null when no member is logged in, or when the provider has already been
         /// disposed, for example after the request has ended.
         /// </summary>
-        public MembershipUser GetLoggedUser(string siteName, string modulekey)
+        public MembershipUser GetLoggedUser(string siteName, string modulekey = null)
         {
             try
             {

@@ -1,5 +1,3 @@
-using Elvavex.Config.Services;
-using Elvavex.Config.Web.Models;
 using Elvavex.Contents;
 using Elvavex.Membership.Config;
 using Elvavex.Membership.Models;
@@ -17,29 +15,18 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Blazorise;
-using Elvavex.Services.Memory;
 using Elvavex.BlazorAdmin;
 using Elvavex.Membership;
 using System;
 using Elvavex.Web.Services;
-using Elvavex.Membership.Contents;
 using Microsoft.AspNetCore.Identity.Data;
 using Microsoft.AspNetCore.Routing;
-using Elvavex.Sites.Forms;
-using Elvavex.Contents.Collections;
 using System.Security.Claims;
-using Elvavex.Contents.Web;
-using Elvavex.Sites.Services.Web;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Localization;
-using Elvavex.Persistency.Web.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Elvavex.Helpers;
-using Elvavex.Contents.Definitions;
-using Elvavex.Web.Services.File;
-using Elvavex.Web.Services.Dialog;
-using Elvavex.Web.Services.Dispatch;
 using Microsoft.EntityFrameworkCore;
 using Elvavex.Web.Services.Membership;
 namespace Elvavex.Helpers
@@ -112,10 +99,10 @@ END"
             }));
 
 
-            // Called through the static class explicitly rather than as an extension method.
-            // RequireConfirmedAccount blocks sign-in until the e-mail is confirmed; with the
-            // settings here, "abc123" passes while "abc12" fails on length.
-            Microsoft.Extensions.DependencyInjection.IdentityServiceCollectionExtensions.AddIdentityCore<MembershipUser>(services, options =>
+            // Called as an extension method: the static class's name stands in two assemblies of
+            // the shared framework. RequireConfirmedAccount blocks sign-in until the e-mail is confirmed; with the
+            // settings here, "Abc123" passes while "Abc12" fails on length and "abc123" on case.
+            services.AddIdentityCore<MembershipUser>(options =>
             {
                 options.SignIn.RequireConfirmedAccount = true;
                 options.Password.RequireNonAlphanumeric = false;
