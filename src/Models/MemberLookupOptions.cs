@@ -25,7 +25,7 @@ namespace Elvavex.Membership.Models
 					// The search is trimmed and lower-cased once; a null or empty search returns
 					// every user.
 					search = search.Trim().ToLower();
-					exp = exp.Where(it => it.UserName.ToLower().Contains(search));
+					exp = exp.Where(it => it.UUID.ToLower().Contains(search));
 				}
 				return Task.FromResult<IEnumerable>(exp.ToList());
 			}

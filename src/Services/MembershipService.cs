@@ -217,8 +217,8 @@ namespace Elvavex.Membership.Services
         protected virtual async Task SendEmail(MembershipUser user, Func<MembershipConfig, string> getMailUUID, Func<IServiceScope, IMailConfig, Task> beforeSend, string siteName = "base")
         {
             
-            // Always reads the default module's config for the site. Nothing is sent when no mail
-            // UUID is set.
+            // Always reads the default module's config for the site, and looks the mails up under
+            // that config's site (an empty name is "base"). Nothing is sent when no mail UUID is set.
             var cfg = GetConfig(siteName);
             var mailUUID = getMailUUID(cfg);
             if (!string.IsNullOrEmpty(mailUUID))
@@ -232,7 +232,7 @@ namespace Elvavex.Membership.Services
                     // a and b; empty entries are skipped.
                     foreach (var mUUID in mailUUID.Split(",;".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                     {
-                        var msg = new MailConfig() { UUID = mUUID, SiteName = siteName }.AsActual();
+                        var msg = new MailConfig() { UUID = mUUID, SiteName = cfg.SiteName }.AsActual();
                         if(msg==null)
                          throw new Exception($"Email '{mUUID}' nebyl nalezen.");
                         // The recipient always comes from the user, whatever the stored mail
@@ -309,7 +309,7 @@ namespace Elvavex.Membership.Services
             {
                 var userManager = scope.ServiceProvider.GetRequiredService<UserManager<MembershipUser>>();
 
-                // Turns off lockout for the account; the lockout end date is left as it is.
+                // Turns off lockout for the account, which clears its lockout end.
                 var r = await userManager.SetLockoutEnabledAsync(user, false);
                 if (!r.Succeeded)
                     throw new Exception("Nebylo možné odblokovat uživatele '" + user?.UserName + "': " + r.Errors.Select(it => (it.Code + " " + it.Description)).Join(";"));
@@ -322,8 +322,8 @@ namespace Elvavex.Membership.Services
                 var userManager = scope.ServiceProvider.GetRequiredService<UserManager<MembershipUser>>();
 
                 var r = await userManager.SetLockoutEnabledAsync(user, true);
-                // Without toDate, lockout is only enabled, so the account is blocked only once
-                // failed attempts reach the limit. With a date, it is blocked until that moment.
+                // Enabling lockout blocks the account until it is unblocked; with toDate, it is
+                // blocked until that moment.
                 if (r.Succeeded && toDate.HasValue)
                 r = await  userManager.SetLockoutEndDateAsync(user, toDate.Value);
                 if (!r.Succeeded)

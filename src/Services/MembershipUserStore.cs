@@ -19,7 +19,8 @@ namespace Elvavex.Membership.Services
 		IUserStore<MembershipUser>,
 		IDisposable,
 		IUserEmailStore<MembershipUser>,
-		IUserPasswordStore<MembershipUser>
+		IUserPasswordStore<MembershipUser>,
+		IUserLockoutStore<MembershipUser>
 	{
 		public string ModuleKey { get; set; } = MembershipService.DefaultModuleKey;
 		public string SiteName { get; set; } = "base";
@@ -223,6 +224,76 @@ namespace Elvavex.Membership.Services
 		public Task<bool> HasPasswordAsync(MembershipUser user, CancellationToken cancellationToken)
 		{
 			return Task.FromResult(!string.IsNullOrEmpty(user.PasswordHash));
+		}
+
+		#endregion
+
+		#region IUserLockoutStore
+
+		/// <summary>
+		/// Lockout lives in LockEnd alone: it is enabled while LockEnd is set, and enabling it blocks the
+		/// user until it is disabled or given another end. A user that is not stored yet
+		/// (UserManager.CreateAsync) is left unblocked.
+		/// </summary>
+		public Task SetLockoutEnabledAsync(MembershipUser user, bool enabled, CancellationToken cancellationToken)
+		{
+			if (user.IsDummy) return Task.CompletedTask;
+			return setLockEnd(user, enabled ? (user.IsLocked ? user.LockEnd : DateTime.MaxValue) : null);
+		}
+
+		public Task<bool> GetLockoutEnabledAsync(MembershipUser user, CancellationToken cancellationToken)
+		{
+			return Task.FromResult(user.LockEnd.HasValue);
+		}
+
+		public Task<DateTimeOffset?> GetLockoutEndDateAsync(MembershipUser user, CancellationToken cancellationToken)
+		{
+			// LockEnd is local time; DateTime.MaxValue stands for no end.
+			if (user.LockEnd == DateTime.MaxValue) return Task.FromResult<DateTimeOffset?>(DateTimeOffset.MaxValue);
+			return Task.FromResult(user.LockEnd.HasValue ? new DateTimeOffset(user.LockEnd.Value) : (DateTimeOffset?)null);
+		}
+
+		public Task SetLockoutEndDateAsync(MembershipUser user, DateTimeOffset? lockoutEnd, CancellationToken cancellationToken)
+		{
+			return setLockEnd(user, lockoutEnd == DateTimeOffset.MaxValue ? DateTime.MaxValue : lockoutEnd?.LocalDateTime);
+		}
+
+		Task setLockEnd(MembershipUser user, DateTime? lockEnd)
+		{
+			user.LockEnd = lockEnd;
+			usingDbUser(user.UUID, true, (ctx, u) =>
+			{
+				u.LockEnd = lockEnd;
+				ctx.Save(u);
+			});
+			return Task.CompletedTask;
+		}
+
+		public Task<int> GetAccessFailedCountAsync(MembershipUser user, CancellationToken cancellationToken)
+		{
+			return Task.FromResult(user.AccessFailedCount);
+		}
+
+		public Task<int> IncrementAccessFailedCountAsync(MembershipUser user, CancellationToken cancellationToken)
+		{
+			setAccessFailedCount(user, user.AccessFailedCount + 1);
+			return Task.FromResult(user.AccessFailedCount);
+		}
+
+		public Task ResetAccessFailedCountAsync(MembershipUser user, CancellationToken cancellationToken)
+		{
+			setAccessFailedCount(user, 0);
+			return Task.CompletedTask;
+		}
+
+		void setAccessFailedCount(MembershipUser user, int count)
+		{
+			user.AccessFailedCount = count;
+			usingDbUser(user.UUID, true, (ctx, u) =>
+			{
+				u.AccessFailedCount = count;
+				ctx.Save(u);
+			});
 		}
 
 		#endregion
