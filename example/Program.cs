@@ -23,7 +23,7 @@ app.UseAuthentication();
 app.UseAntiforgery();
 app.MapControllers();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode()
-    .AddAdditionalAssemblies(AdminPageService.AditionalRouterAssemblies.ToArray());
+    .AddAdditionalAssemblies(AdminPageService.AditionalRouterAssemblies.Distinct().ToArray());
 app.Run();
 
 public partial class Program { }
