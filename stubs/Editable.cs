@@ -62,7 +62,7 @@ namespace Elvavex.Web.Models
         public Func<EditableContext, string>? OnGetDeleteConfirm { get; set; }
     }
 
-    public interface IEditable<T>
+    public interface IEditable<in T>
     {
         IEnumerable<EditableFieldInfo> GetFields(EditableContext context);
         EditableOptions GetOptions(EditableContext context);

@@ -108,9 +108,10 @@ public abstract class ComponentTest : BunitContext, IMembershipHost
     public IServiceProvider Provider => Services;
     protected NavigationManager Navigation => Services.GetRequiredService<NavigationManager>();
 
-    protected ComponentTest()
+    protected ComponentTest(Action<IServiceCollection> configure = null)
     {
         MembershipHostExtensions.AddHost(Services, Folder);
+        configure?.Invoke(Services);
         Services.AddScoped<ProtectedSessionStorage>();
         AddAuthorization();
         SetRendererInfo(new RendererInfo("Server", true));
