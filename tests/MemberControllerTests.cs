@@ -3,9 +3,25 @@ using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Elvavex.Membership.Tests;
 
-public class MemberControllerTests
+public class MemberControllerTests : IAsyncLifetime
 {
-    static Task<HttpResponseMessage> postLogin(HttpClient client, string password, string redirect, string referer = null)
+    readonly ExampleSite site = new();
+    HttpClient client;
+
+    public async Task InitializeAsync()
+    {
+        client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        site.Start();
+        await site.RegisterAsync("jan@example.com");
+    }
+
+    public Task DisposeAsync()
+    {
+        site.Dispose();
+        return Task.CompletedTask;
+    }
+
+    Task<HttpResponseMessage> postLogin(string password, string redirect, string referer = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, "/member/postlogin")
         {
@@ -18,12 +34,7 @@ public class MemberControllerTests
     [Fact]
     public async Task MemberSignsInThroughTheFormAndOutThroughLogout()
     {
-        using var site = new ExampleSite();
-        var client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        site.Start();
-        await site.RegisterAsync("jan@example.com");
-
-        var login = await postLogin(client, "Abc123", "/membership/login");
+        var login = await postLogin("Abc123", "/membership/login");
         Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
         Assert.Equal("/membership/login", login.Headers.Location!.OriginalString);
         var info = await client.GetStringAsync("/member/info");
@@ -39,16 +50,11 @@ public class MemberControllerTests
     [Fact]
     public async Task RedirectsStayOnThisSite()
     {
-        using var site = new ExampleSite();
-        var client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        site.Start();
-        await site.RegisterAsync("jan@example.com");
-
         Assert.Equal("http://localhost/membership/login-static?a=1&loginError=1",
-            (await postLogin(client, "wrong", "/", "http://localhost/membership/login-static?a=1")).Headers.Location!.OriginalString);
-        Assert.Equal("/?loginError=1", (await postLogin(client, "wrong", "/", "http://evil.example/login")).Headers.Location!.OriginalString);
-        Assert.Equal("/", (await postLogin(client, "Abc123", "http://evil.example/")).Headers.Location!.OriginalString);
-        Assert.Equal("/", (await postLogin(client, "Abc123", "//evil.example/")).Headers.Location!.OriginalString);
-        Assert.Equal("http://LOCALHOST/x", (await postLogin(client, "Abc123", "http://LOCALHOST/x")).Headers.Location!.OriginalString);
+            (await postLogin("wrong", "/", "http://localhost/membership/login-static?a=1")).Headers.Location!.OriginalString);
+        Assert.Equal("/?loginError=1", (await postLogin("wrong", "/", "http://evil.example/login")).Headers.Location!.OriginalString);
+        Assert.Equal("/", (await postLogin("Abc123", "http://evil.example/")).Headers.Location!.OriginalString);
+        Assert.Equal("/", (await postLogin("Abc123", "//evil.example/")).Headers.Location!.OriginalString);
+        Assert.Equal("http://LOCALHOST/x", (await postLogin("Abc123", "http://LOCALHOST/x")).Headers.Location!.OriginalString);
     }
 }
