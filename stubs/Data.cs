@@ -13,6 +13,8 @@ namespace Elvavex.Contents
     {
         public string Name { get; } = name;
         public int Version { get; } = version;
+
+        internal static SchemaAttribute? Of(Type type) => type.GetCustomAttributes(typeof(SchemaAttribute), true).Cast<SchemaAttribute>().FirstOrDefault();
     }
 
     public abstract class ContentBase
@@ -76,7 +78,7 @@ namespace Elvavex.Contents
             }
         }
 
-        internal string TableName(Type type) => $"{RepositoryName}.{type.GetCustomAttributes(typeof(SchemaAttribute), true).Cast<SchemaAttribute>().FirstOrDefault()?.Name ?? type.Name}";
+        internal string TableName(Type type) => $"{RepositoryName}.{SchemaAttribute.Of(type)?.Name ?? type.Name}";
 
         /// <summary>Inserts a dummy item or updates a stored one, and writes at once.</summary>
         public void Save<T>(T item) where T : ContentBase

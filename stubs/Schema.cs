@@ -77,7 +77,7 @@ namespace Elvavex.Contents
         {
             using var ctx = RepositoryDbContext.Create(repository);
             var entity = ctx.Model.FindEntityType(typeof(T))!.GetRootType();
-            var attribute = typeof(T).GetCustomAttributes(typeof(SchemaAttribute), true).Cast<SchemaAttribute>().First();
+            var attribute = SchemaAttribute.Of(typeof(T))!;
             var schema = new Schema
             {
                 Name = attribute.Name,
