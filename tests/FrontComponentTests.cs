@@ -121,6 +121,17 @@ public class FrontComponentTests : ComponentTest
         await send("jan@example.com");
         await modal.Find(".modal-btn-ok").ClickAsync(new());
         Assert.Equal("http://localhost/", Navigation.Uri);
+
+        var eshop = this.Membership().GetConfig("eshop");
+        eshop.RepositoryName = "members";
+        eshop.Save();
+        this.Start("members");
+        var eva = new MemberRegistrationModel { Email = "eva@example.com" }.GetUser();
+        eva.Repository = "members";
+        eva.Save();
+        form = Render<MembershipForgotPassword>(p => p.Add(c => c.SiteName, "eshop"));
+        Assert.Equal("Zadaný e-mail není v systému registrován", await send("jan@example.com"));
+        Assert.Null(await send("eva@example.com"));
     }
 
     [Fact]

@@ -143,7 +143,7 @@ namespace Elvavex.Membership.Components
                 try
                 {
                     // A missing user is reported as an error, so the success dialog is skipped.
-                    var user = membershipService.GetUserByEmail(email,"base");
+                    var user = membershipService.GetUserByEmail(email, SiteName);
                     if (user == null)
                         error = label("MemberLostPassword.UnknownEmail").ToString();
                     else
