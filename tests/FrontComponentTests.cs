@@ -164,6 +164,9 @@ public class FrontComponentTests : ComponentTest
 
         var forged = Render<MembershipChangePassword>(p => p.Add(c => c.UserName, "jan@example.com").Add(c => c.Token, "forged"));
         Assert.Equal(3, forged.FindAll("input[type=password]").Count);
+        var unknown = Render<MembershipChangePassword>(p => p.Add(c => c.UserName, "nikdo@example.com").Add(c => c.Token, token));
+        await unknown.Find("button.btn-primary").ClickAsync(new());
+        Assert.Equal("Nebylo možné změnit heslo.", unknown.Find(".error-info").TextContent);
     }
 
     [Fact]

@@ -19,6 +19,7 @@ public class MembershipServiceTests
 
         Assert.True(await host.Membership().CheckLoginAsync("jan@example.com", "Abc123", "base"));
         Assert.False(await host.Membership().CheckLoginAsync("jan@example.com", "Abc124", "base"));
+        Assert.False(await host.Membership().CheckLoginAsync("nikdo@example.com", "Abc123", "base"));
     }
 
     [Fact]

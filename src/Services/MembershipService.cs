@@ -331,11 +331,11 @@ namespace Elvavex.Membership.Services
             }
         }
 
-        public virtual Task<bool> VerifyTokenAsync(MembershipUser user, string token, MembershipTokenType type)
+        public virtual async Task<bool> VerifyTokenAsync(MembershipUser user, string token, MembershipTokenType type)
         {
-            // Empty tokens fail without reaching Identity.
-            if (string.IsNullOrEmpty(token))
-                return Task.FromResult(false);
+            // Empty tokens and missing users fail without reaching Identity.
+            if (string.IsNullOrEmpty(token) || user == null)
+                return false;
             using (var scope = createScope())
             {
                 var userManager = scope.ServiceProvider.GetRequiredService<UserManager<MembershipUser>>();
@@ -356,15 +356,17 @@ namespace Elvavex.Membership.Services
                     default:
                         throw new NotImplementedException($"Token type {type} is not implemented.");
                 }
-                // The task is returned while the scope is being disposed, so the user manager can
-                // be disposed before verification finishes.
-                return userManager.VerifyUserTokenAsync(user, provider, purpose, token);
+                // Awaited inside the scope, so the user manager outlives the verification.
+                return await userManager.VerifyUserTokenAsync(user, provider, purpose, token);
             }
         }
 
 
         public virtual async Task<bool> CheckLoginAsync(MembershipUser user, string password)
         {
+            // A missing user fails like a wrong password.
+            if (user == null)
+                return false;
             using (var scope = createScope())
             {
                 var signManager = scope.ServiceProvider.GetRequiredService<SignInManager<MembershipUser>>();
@@ -375,8 +377,7 @@ namespace Elvavex.Membership.Services
         }
         public virtual Task<bool> CheckLoginAsync(string userName, string password, string siteName, string moduleKey=null)
         {
-            // userName is looked up as a UUID; a null user from the lookup is passed straight to
-            // the password check.
+            // userName is looked up as a UUID; a user name that is not found fails the check.
             return CheckLoginAsync(GetUser(userName, siteName, moduleKey), password);
         }
 
