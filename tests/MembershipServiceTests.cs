@@ -20,6 +20,12 @@ public class MembershipServiceTests
         Assert.True(await host.Membership().CheckLoginAsync("jan@example.com", "Abc123", "base"));
         Assert.False(await host.Membership().CheckLoginAsync("jan@example.com", "Abc124", "base"));
         Assert.False(await host.Membership().CheckLoginAsync("nikdo@example.com", "Abc123", "base"));
+
+        var eva = new MemberRegistrationModel { Email = "eva@example.com" }.GetUser();
+        eva.EmailConfirmed = true;
+        using var scope = host.Provider.CreateScope();
+        Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<MembershipUser>>().CreateAsync(eva, "Abc123")).Succeeded);
+        Assert.True(await host.Membership().CheckLoginAsync("eva@example.com", "Abc123", "base"));
     }
 
     [Fact]

@@ -202,12 +202,13 @@ namespace Elvavex.Membership.Services
 		#region IUserPasswordStore
 
 		/// <summary>
-		/// Writes the hash straight to the database, so a user must already be saved before a
-		/// password is set.
+		/// Writes the hash straight to the database; a user that is not stored yet
+		/// (UserManager.CreateAsync with a password) keeps it until CreateAsync saves him.
 		/// </summary>
 		public Task SetPasswordHashAsync(MembershipUser user, string passwordHash, CancellationToken cancellationToken)
 		{
 			user.PasswordHash = passwordHash;
+			if (user.IsDummy) return Task.CompletedTask;
 			usingDbUser(user.UUID, true, (ctx, u) =>
 			{
 				u.PasswordHash = passwordHash;
