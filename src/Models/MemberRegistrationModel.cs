@@ -28,15 +28,14 @@ namespace Elvavex.Membership.Models
 		public virtual string PasswordConfirm { get; set; }
 
 		/// <summary>
-		/// The Email is trimmed for Email but used untrimmed as UserName, so surrounding spaces
-		/// stay in the UUID; a null Email throws.
+		/// The Email is trimmed and used as UserName too; a null Email throws.
 		/// </summary>
 		public virtual MembershipUser GetUser()
 		{
 			var user = ContentBase.Create<MembershipUser>();
 			user.Email = this.Email.Trim();
 			user.FirstName = this.FirstName;
-			user.UserName = this.Email;
+			user.UserName = user.Email;
 			user.Surname = this.LastName;
 			return user;
 		}

@@ -193,7 +193,7 @@ namespace Elvavex.Membership.Services
 		public Task SetNormalizedEmailAsync(MembershipUser user, string normalizedEmail, CancellationToken cancellationToken)
 		{
 			// As with user names, a normalized e-mail that differs by more than case throws.
-			if (user.Email.ToLower() != normalizedEmail.ToLower()) throw new NotImplementedException();
+			if (user.Email?.ToLower() != normalizedEmail?.ToLower()) throw new NotImplementedException();
 			return Task.CompletedTask;
 		}
 
