@@ -14,7 +14,6 @@ namespace Elvavex.Membership.Models
 
 		public void Upgrade(Schema schema, SchemaDbInfo dbInfo, IDatabaseHelper helper)
 		{
-			var dbh = helper;
 			// Assumes the schema defines MembershipUUID; otherwise column is null and the
 			// resulting exception is caught and logged below.
 			var column = schema.AllColumns.FirstOrDefault(it => it.Name == nameof(MembershipUser.MembershipUUID));
@@ -24,7 +23,7 @@ namespace Elvavex.Membership.Models
 				// The column is added as NULL so rows that already exist need no value.
 				Helpers.SqlHelpers.ExecRepositorySql(schema.RepositoryName, new[]
 				{
-					$"ALTER TABLE [{schema.RepositoryName}.{schema.Name}]  ADD [{column.Name}] {dbh.GetSqlType(column)} NULL",
+					$"ALTER TABLE [{schema.RepositoryName}.{schema.Name}]  ADD [{column.Name}] {helper.GetSqlType(column)} NULL",
 				});
 			}
 			catch (Exception ex)
