@@ -58,10 +58,10 @@ public class MembershipChangePassword : ComponentBase
 			user = membershipService.GetUser(UserName, SiteName ?? "base");
 			// Either a password-reset token or an email-confirmation token is accepted, so both
 			// reset links and confirmation links can open this page.
-			var test = await membershipService.VerifyTokenAsync(user, Token, MembershipTokenType.PasswordResetToken);
-			if (!test)
-				test = await membershipService.VerifyTokenAsync(user, Token, MembershipTokenType.EmailConfirmationToken);
-			tokenValid = test;
+			var verify = await membershipService.VerifyTokenAsync(user, Token, MembershipTokenType.PasswordResetToken);
+			if (!verify)
+				verify = await membershipService.VerifyTokenAsync(user, Token, MembershipTokenType.EmailConfirmationToken);
+			tokenValid = verify;
 		}
 		else
 		{

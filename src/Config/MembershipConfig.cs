@@ -20,9 +20,9 @@ public class MembershipConfig: ModuleConfigBase
   /// <summary>
   /// Binds the config to a site and a module key.
   /// </summary>
-  public MembershipConfig(string siteName, string moduleConfig) : base()
+  public MembershipConfig(string siteName, string moduleKey) : base()
   {
     SiteName = siteName;
-    ModuleKey = moduleConfig;
+    ModuleKey = moduleKey;
   }
 }

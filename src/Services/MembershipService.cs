@@ -101,8 +101,8 @@ namespace Elvavex.Membership.Services
         /// </summary>
         public virtual MembershipUser GetUser(string UUID, string siteName = "base", string modulekey=null)
         {
-            var r = GetConfig(siteName, modulekey);
-            using (var ctx = RepositoryDbContext.Create(r.RepositoryName))
+            var cfg = GetConfig(siteName, modulekey);
+            using (var ctx = RepositoryDbContext.Create(cfg.RepositoryName))
             {
                 return ctx.Set<MembershipUser>().Where(it => it.UUID == UUID).FirstOrDefault();
             }
@@ -110,8 +110,8 @@ namespace Elvavex.Membership.Services
 
         public virtual MembershipUser GetUserByEmail(string email, string siteName = "base", string modulekey = null)
         {
-             var r = GetConfig(siteName, modulekey);
-            using (var ctx = RepositoryDbContext.Create(r.RepositoryName))
+             var cfg = GetConfig(siteName, modulekey);
+            using (var ctx = RepositoryDbContext.Create(cfg.RepositoryName))
             {
                 return ctx.Set<MembershipUser>().Where(it => it.Email.Trim().ToLower() == email.Trim().ToLower()).FirstOrDefault();
             }

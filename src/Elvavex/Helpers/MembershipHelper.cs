@@ -62,9 +62,9 @@ namespace Elvavex.Helpers
             IDatabaseHelper db;
             // A temporary provider is built only to reach IDatabaseHelper during registration;
             // anything registered after this point is not visible to it.
-            using (var scope = services.BuildServiceProvider())
+            using (var provider = services.BuildServiceProvider())
             {
-               db = scope.GetRequiredService<IDatabaseHelper>();
+               db = provider.GetRequiredService<IDatabaseHelper>();
                 db.AddSchemaUpgrade("MembershipUser", new SchemaUpgradeSYS1());
                 // Adds FullName as a computed column only on update and only if it is absent, so
                 // running the script again does nothing. {0} is filled with the table prefix by
