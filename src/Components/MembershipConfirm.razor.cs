@@ -103,37 +103,37 @@ namespace Elvavex.Membership.Components
         /// <summary>
         /// Build View
         /// </summary>
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "div");
-            __builder.AddAttribute(1, "class", "user-confirmation");
+            builder.OpenElement(0, "div");
+            builder.AddAttribute(1, "class", "user-confirmation");
 
             // Each branch uses its own sequence numbers (2–5 and 6–9), so the renderer treats the
             // two blocks as different content.
             if (user == null || !tokenValid)
             {
-                __builder.OpenElement(2, "div");
-                __builder.AddAttribute(3, "class", "confirmation-failed");
+                builder.OpenElement(2, "div");
+                builder.AddAttribute(3, "class", "confirmation-failed");
 
-                __builder.OpenComponent<DevHtmlBlock>(4);
-                __builder.AddComponentParameter(5, "Name", "MemberConfirm.Failed");
-                __builder.CloseComponent();
+                builder.OpenComponent<DevHtmlBlock>(4);
+                builder.AddComponentParameter(5, "Name", "MemberConfirm.Failed");
+                builder.CloseComponent();
 
-                __builder.CloseElement();
+                builder.CloseElement();
             }
             else
             {
-                __builder.OpenElement(6, "div");
-                __builder.AddAttribute(7, "class", "confirmation-success");
+                builder.OpenElement(6, "div");
+                builder.AddAttribute(7, "class", "confirmation-success");
 
-                __builder.OpenComponent<DevHtmlBlock>(8);
-                __builder.AddComponentParameter(9, "Name", "MemberConfirm.Success");
-                __builder.CloseComponent();
+                builder.OpenComponent<DevHtmlBlock>(8);
+                builder.AddComponentParameter(9, "Name", "MemberConfirm.Success");
+                builder.CloseComponent();
 
-                __builder.CloseElement();
+                builder.CloseElement();
             }
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
     }
 }

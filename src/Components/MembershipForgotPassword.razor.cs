@@ -195,15 +195,15 @@ namespace Elvavex.Membership.Components
         /// <summary>
         /// Build View
         /// </summary>
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenElement(0, "form");
-            __builder.AddAttribute(1, "id", "forgotPasswordForm");
-            __builder.AddAttribute(2, "method", "post");
+            builder.OpenElement(0, "form");
+            builder.AddAttribute(1, "id", "forgotPasswordForm");
+            builder.AddAttribute(2, "method", "post");
 
-            __builder.OpenComponent<Blazorise.Validations>(3);
-            __builder.AddComponentParameter(4, "ValidateOnLoad", false);
-            __builder.AddAttribute(5, "ChildContent", (RenderFragment)(formBuilder =>
+            builder.OpenComponent<Blazorise.Validations>(3);
+            builder.AddComponentParameter(4, "ValidateOnLoad", false);
+            builder.AddAttribute(5, "ChildContent", (RenderFragment)(formBuilder =>
             {
                 formBuilder.OpenElement(6, "input");
                 formBuilder.AddAttribute(7, "type", "hidden");
@@ -244,25 +244,25 @@ namespace Elvavex.Membership.Components
                 }
             }));
             // Fills the validations field that sendPasswordLink needs for ValidateAll.
-            __builder.AddComponentReferenceCapture(26, value => validations = (Blazorise.Validations)value);
-            __builder.CloseComponent();
+            builder.AddComponentReferenceCapture(26, value => validations = (Blazorise.Validations)value);
+            builder.CloseComponent();
 
-            __builder.AddMarkupContent(27, "<div class=\"cl\"></div>");
+            builder.AddMarkupContent(27, "<div class=\"cl\"></div>");
 
-            __builder.OpenComponent<Blazorise.Button>(28);
+            builder.OpenComponent<Blazorise.Button>(28);
             // A plain button does not submit the surrounding post form; sending runs only through
             // the click handler.
-            __builder.AddComponentParameter(29, "Type", ButtonType.Button);
-            __builder.AddComponentParameter(30, "Color", Blazorise.Color.Primary);
-            __builder.AddComponentParameter(31, "onclick",
+            builder.AddComponentParameter(29, "Type", ButtonType.Button);
+            builder.AddComponentParameter(30, "Color", Blazorise.Color.Primary);
+            builder.AddComponentParameter(31, "onclick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, sendPasswordLink));
-            __builder.AddAttribute(32, "ChildContent", (RenderFragment)(buttonBuilder =>
+            builder.AddAttribute(32, "ChildContent", (RenderFragment)(buttonBuilder =>
             {
                 buttonBuilder.AddContent(33, label("MemberLostPassword.SendLostPassword"));
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
     }
 }

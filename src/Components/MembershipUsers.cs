@@ -20,12 +20,12 @@ public class MembershipUsers : ComponentBase
 {
     [Inject] DevGridService? devGridService { get; set; } = null;
     [Inject] RepositoryService? repositoryService { get; set; } = null;
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "admin-membership-users");
-        __builder.AddContent(2, renderComponent());
-        __builder.CloseElement();
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "admin-membership-users");
+        builder.AddContent(2, renderComponent());
+        builder.CloseElement();
     }
     protected virtual RenderFragment renderComponent()
     {
@@ -51,69 +51,69 @@ public class MembershipUsers : ComponentBase
             };
         }
     }
-    protected virtual RenderFragment defaultRender() => __builder2 =>
+    protected virtual RenderFragment defaultRender() => builder =>
     {
-        __builder2.AddMarkupContent(3, "\r\n\r\n");
-        __builder2.AddMarkupContent(4, "<h3>Uživatelé webu</h3>\r\n\r\n");
-        __builder2.OpenComponent<Elvavex.BlazorAdmin.Components.Admin.ContentPersistableListPage<Elvavex.Membership.Models.MembershipUser>>(5);
-        __builder2.AddComponentParameter(6, "PageAdminOptions", 
+        builder.AddMarkupContent(3, "\r\n\r\n");
+        builder.AddMarkupContent(4, "<h3>Uživatelé webu</h3>\r\n\r\n");
+        builder.OpenComponent<Elvavex.BlazorAdmin.Components.Admin.ContentPersistableListPage<Elvavex.Membership.Models.MembershipUser>>(5);
+        builder.AddComponentParameter(6, "PageAdminOptions", 
            devGridService!.CreateOptions<MembershipUser>()
         );
-        __builder2.AddAttribute(7, "Columns", 
-                           (RenderFragment<Elvavex.BlazorAdmin.Components.Admin.IPersistableListPage>)((page) => __builder3 =>
+        builder.AddAttribute(7, "Columns", 
+                           (RenderFragment<Elvavex.BlazorAdmin.Components.Admin.IPersistableListPage>)((page) => columnsBuilder =>
             {
-        __builder3.AddContent(8, 
+        columnsBuilder.AddContent(8, 
                   renderColumns(page)
         );
         }
         )
         );
-        __builder2.CloseComponent();
-        __builder2.AddMarkupContent(9, "\r\n\r\n");
+        builder.CloseComponent();
+        builder.AddMarkupContent(9, "\r\n\r\n");
     };
-    protected virtual RenderFragment renderColumns(Elvavex.BlazorAdmin.Components.Admin.IPersistableListPage page) => __builder2 =>
+    protected virtual RenderFragment renderColumns(Elvavex.BlazorAdmin.Components.Admin.IPersistableListPage page) => builder =>
     {
-        __builder2.AddMarkupContent(10, "\r\n");
+        builder.AddMarkupContent(10, "\r\n");
         // The cast assumes every row item derives from MembershipUser, which holds for both the
         // base and extended grids.
-        __builder2.AddContent(11, 
+        builder.AddContent(11, 
   page.LinkColumn(it=>((MembershipUser)it).UUID,"Uživatelské jméno")
         );
-        __builder2.AddMarkupContent(12, "\r\n        ");
-        __builder2.AddContent(13, 
+        builder.AddMarkupContent(12, "\r\n        ");
+        builder.AddContent(13, 
   page.EditableListFields()
         );
-        __builder2.AddMarkupContent(14, "\r\n        ");
-        __builder2.AddContent(15, 
+        builder.AddMarkupContent(14, "\r\n        ");
+        builder.AddContent(15, 
   page.Column((Expression<Func<object,object?>>?)null,"Akce",actionColumn(page))
         );
-        __builder2.AddMarkupContent(16, "\r\n");
+        builder.AddMarkupContent(16, "\r\n");
     };
     protected virtual RenderFragment<object> actionColumn(Elvavex.BlazorAdmin.Components.Admin.IPersistableListPage page) => (item) =>
     {
         // Each row's item is unwrapped once here so the delete callback captures that row's user.
         MembershipUser user = ((IColumnTemplateModel)item).GetItem<MembershipUser>();
-        return __builder2 =>
+        return builder =>
         {
-            __builder2.OpenComponent<Blazorise.Button>(17);
-            __builder2.AddComponentParameter(18, "Clicked", 
+            builder.OpenComponent<Blazorise.Button>(17);
+            builder.AddComponentParameter(18, "Clicked", 
                       EventCallback.Factory.Create(this, () => page.DeleteItem<MembershipUser>(user))
             );
-            __builder2.AddComponentParameter(19, "Color", 
+            builder.AddComponentParameter(19, "Color", 
                              Color.Danger
             );
-            __builder2.AddComponentParameter(20, "Class", "p-1 ml-1");
-            __builder2.AddComponentParameter(21, "title", "Smazat uživatele");
-            __builder2.AddAttribute(22, "ChildContent", (RenderFragment)(__builder3 =>
+            builder.AddComponentParameter(20, "Class", "p-1 ml-1");
+            builder.AddComponentParameter(21, "title", "Smazat uživatele");
+            builder.AddAttribute(22, "ChildContent", (RenderFragment)(buttonBuilder =>
             {
-                __builder3.OpenComponent<Blazorise.Icon>(23);
-                __builder3.AddComponentParameter(24, "Name", 
+                buttonBuilder.OpenComponent<Blazorise.Icon>(23);
+                buttonBuilder.AddComponentParameter(24, "Name", 
                              IconName.Trash
                 );
-                __builder3.CloseComponent();
+                buttonBuilder.CloseComponent();
             }
             ));
-            __builder2.CloseComponent();
+            builder.CloseComponent();
         };
     };
 }
